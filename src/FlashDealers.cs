@@ -450,7 +450,7 @@ public sealed class FlashDealers : Script {
     private static string ResolveExistingFilePath(string configuredPath) {
         if (string.IsNullOrWhiteSpace(configuredPath)) return null;
 
-        string normalized = configuredPath.Trim().Trim('"').Replace('/', Path.DirectorySeparatorChar);
+        string normalized = configuredPath.Trim().Trim('"').Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
         var candidates = new List<string>();
 
         if (Path.IsPathRooted(normalized)) {
@@ -498,7 +498,7 @@ public sealed class FlashDealers : Script {
     private static string ResolveExistingFolderPath(string configuredPath) {
         if (string.IsNullOrWhiteSpace(configuredPath)) return null;
 
-        string normalized = configuredPath.Trim().Trim('"').Replace('/', Path.DirectorySeparatorChar);
+        string normalized = configuredPath.Trim().Trim('"').Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
         var candidates = new List<string>();
 
         if (Path.IsPathRooted(normalized)) {
