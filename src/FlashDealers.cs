@@ -437,7 +437,6 @@ public sealed class FlashDealers : Script {
             }
 
             _interactionInProgress = false;
-            ResetUseHold();
         }
     }
 

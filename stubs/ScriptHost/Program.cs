@@ -44,9 +44,9 @@ internal static class Program {
             case "goto/4" when Float(w[1], out x) && Float(w[2], out y) && Float(w[3], out z):
                 player.Position = new Vector3(x, y, z); Frames(Host.FrameMs); return true;
             case "press/2" when Int(w[1], out n):
-                Host.Hold(n); Frames(Host.FrameMs); Host.Release(n); return true;
+                Host.Hold(n); Frames(Host.FrameMs); Host.Release(n); Frames(Host.FrameMs); return true;
             case "hold/3" when Int(w[1], out n) && Int(w[2], out int ms):
-                Host.Hold(n); Frames(ms); Host.Release(n); return true;
+                Host.Hold(n); Frames(ms); Host.Release(n); Frames(Host.FrameMs); return true;
             case "key/2" when Enum.TryParse(w[1], true, out key):
                 Host.KeyDown(key); Frames(Host.FrameMs); return true;
             case "wait/2" when Int(w[1], out n): Frames(n); return true;
