@@ -16,14 +16,14 @@ namespace GTA {
             hash += hash << 3;
             hash ^= hash >> 11;
             hash += hash << 15;
-            lock (Names) Names[hash] = input;
+            Names[hash] = input;
             return hash;
         }
 
         /// <summary>The name that gave this hash, or null when none was hashed here.</summary>
         public static string NameOf(int hash) {
             string name;
-            lock (Names) return Names.TryGetValue((uint)hash, out name) ? name : null;
+            return Names.TryGetValue((uint)hash, out name) ? name : null;
         }
     }
 }
