@@ -833,6 +833,8 @@ public sealed class FlashDealers : Script {
             bool deathCleanup = dealer != null && dealer.Exists() && dealer.IsDead;
             if (dealer != null && (!dealer.Exists() || dealer.IsDead)) {
                 CleanupDealerRuntimeState(dealer);
+                // The body is handed back to the game, which clears it away in its own time.
+                if (deathCleanup) { try { dealer.MarkAsNoLongerNeeded(); } catch { } }
                 definition.SpawnedPed = null;
                 dealer = null;
                 // After a dealer dies, it does not respawn until the player has left the spawn

@@ -34,6 +34,8 @@ namespace GTA {
         /// <summary>Handles of the entities that damaged this one since CLEAR_ENTITY_LAST_DAMAGE_ENTITY.</summary>
         internal readonly HashSet<int> DamagedBy = new HashSet<int>();
         internal Blip Blip;
+        /// <summary>Set by SET_ENTITY_AS_MISSION_ENTITY: the game keeps the entity until it is no longer needed.</summary>
+        internal bool IsMissionEntity;
 
         public bool Exists() { return Host.Entities.Contains(this); }
 
@@ -41,6 +43,8 @@ namespace GTA {
             Blip?.Delete();
             Host.Entities.Remove(this);
         }
+
+        public void MarkAsNoLongerNeeded() { IsMissionEntity = false; }
 
         public Blip AddBlip() {
             Blip = new Blip();

@@ -123,6 +123,7 @@ namespace GTA.Native {
                 case Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY: return Host.AimTarget != null && Host.AimTarget.Handle == (int)a[1];
                 case Hash.SET_PLAYER_INVINCIBLE: Host.PlayerPed.Invincible = (bool)a[1]; return null;
                 case Hash.SET_ENTITY_INVINCIBLE: WithEntity(a[0], e => e.Invincible = (bool)a[1]); return null;
+                case Hash.SET_ENTITY_AS_MISSION_ENTITY: WithEntity(a[0], e => e.IsMissionEntity = (bool)a[1]); return null;
                 case Hash.SET_ENTITY_HEADING: WithEntity(a[0], e => e.Heading = (float)a[1]); return null;
                 case Hash.TASK_GO_STRAIGHT_TO_COORD: WithEntity(a[0], e => e.Position = new Vector3((float)a[1], (float)a[2], (float)a[3])); return null;
                 case Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP:

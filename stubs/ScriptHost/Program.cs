@@ -106,7 +106,8 @@ internal static class Program {
         string doing = string.Join(", ", new[] {
             p.Scenario != null ? "scenario " + p.Scenario : null,
             p.Fleeing ? "fleeing" : null,
-            p.CombatTarget != 0 ? "in combat with " + p.CombatTarget : null }.Where(s => s != null));
+            p.CombatTarget != 0 ? "in combat with " + p.CombatTarget : null,
+            p.IsMissionEntity ? "mission entity" : null }.Where(s => s != null));
         return string.Format(CultureInfo.InvariantCulture, "{0,4} {1} at {2} health {3} armour {4}{5}{6}{7}",
             p.Handle, StringHash.NameOf(p.Model.Hash) ?? p.Model.Hash.ToString(), p.Position, p.Health, p.Armor,
             p.IsPlayer ? ", the player" : "", doing.Length > 0 ? ", " + doing : "",
