@@ -6,7 +6,7 @@ using NAudio.Wave;
 internal sealed class FlashDealersNAudioChannel : IDisposable
 {
     private readonly object _sync = new object();
-    private NAudio.Wave.WaveOutEvent _output;
+    private WaveOutEvent _output;
     private AudioFileReader _reader;
     public bool Play(string filePath, int volume1000)
     {
@@ -37,7 +37,7 @@ internal sealed class FlashDealersNAudioChannel : IDisposable
                 // Volume is given in thousandths and clamped to 0..1; for example 750 gives 0.75,
                 // and 1500 gives 1.
                 _reader.Volume = Math.Max(0f, Math.Min(1f, volume1000 / 1000f));
-                _output = new NAudio.Wave.WaveOutEvent
+                _output = new WaveOutEvent
                 {
                     DesiredLatency = 100,
                     NumberOfBuffers = 3
