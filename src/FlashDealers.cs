@@ -589,8 +589,7 @@ public sealed class FlashDealers : Script {
                 ?? ResolveExistingFilePath(_rageSoundFile + ".mp3");
             // Files under 1 KB are rejected as rage sound sources.
             if (string.IsNullOrWhiteSpace(resolved) || !File.Exists(resolved)) return;
-            FileInfo fileInfo = new FileInfo(resolved);
-            if (fileInfo.Length < 1024) return;
+            if (new FileInfo(resolved).Length < 1024) return;
             _resolvedRageSoundPath = resolved;
         }
         catch { _resolvedRageSoundPath = null; }
@@ -682,8 +681,7 @@ public sealed class FlashDealers : Script {
         float weap = Math.Max(1f, _rageWeaponDamageMultiplier);
         HashSet<int> seenHandles = new HashSet<int>();
 
-        Ped[] allPeds = World.GetAllPeds();
-        foreach (Ped ped in allPeds)
+        foreach (Ped ped in World.GetAllPeds())
         {
             if (ped == null || !ped.Exists() || ped.IsPlayer || ped.IsDead) continue;
 
