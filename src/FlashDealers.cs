@@ -359,8 +359,8 @@ public sealed class FlashDealers : Script {
                 unholsteredForUse = false;
             }
 
-            bool vehicle = player.IsInVehicle();
-            if (!vehicle) {
+            bool inVehicle = player.IsInVehicle();
+            if (!inVehicle) {
                 RequestAnimationDictionary(_snortAnimDictionary, 3000);
                 if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, _snortAnimDictionary)) {
                     ShowNotification("~r~The Flash ingestion animation could not be loaded.");
@@ -380,7 +380,7 @@ public sealed class FlashDealers : Script {
             int soundMs = Math.Max(0, Math.Min(_useSoundDelayMs, totalMs));
             int elapsedMs = 0;
             // No hand prop is used in a vehicle, so it is marked as already done.
-            bool propCreated = vehicle;
+            bool propCreated = inVehicle;
             bool soundPlayed = false;
 
             // Each pass waits only until the next pending event, so the prop and the sound can
@@ -1004,26 +1004,26 @@ public sealed class FlashDealers : Script {
                 continue;
             }
 
-            bool hostileTrigger = false;
-            bool rageHit = false;
+            bool targetedByPlayer = false;
+            bool damagedByPlayer = false;
 
             if (_dealerHostileWhenTargeted) {
-                try { hostileTrigger = Function.Call<bool>(Hash.IS_PLAYER_TARGETING_ENTITY, Game.Player.Handle, dealer.Handle); } catch { }
-                if (!hostileTrigger) {
-                    try { hostileTrigger = Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player.Handle, dealer.Handle); } catch { }
+                try { targetedByPlayer = Function.Call<bool>(Hash.IS_PLAYER_TARGETING_ENTITY, Game.Player.Handle, dealer.Handle); } catch { }
+                if (!targetedByPlayer) {
+                    try { targetedByPlayer = Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player.Handle, dealer.Handle); } catch { }
                 }
             }
 
             if (_dealerHostileWhenAttacked) {
-                try { rageHit = Function.Call<bool>(Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, dealer.Handle, player.Handle, true); } catch { }
+                try { damagedByPlayer = Function.Call<bool>(Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, dealer.Handle, player.Handle, true); } catch { }
             }
 
             // Aiming is checked before damage, so a dealer that is both aimed at and hit in the
             // same tick flees rather than fights.
-            if (hostileTrigger) {
+            if (targetedByPlayer) {
                 // Flash dealers flee when the player targets or aims at them.
                 StartDealerFlee(dealer, player);
-            } else if (rageHit) MakeDealerExtremelyHostile(dealer, player);
+            } else if (damagedByPlayer) MakeDealerExtremelyHostile(dealer, player);
         }
 
         // State for dealers that were not seen alive this tick is dropped, so these sets only hold
