@@ -7,7 +7,7 @@ internal sealed class FlashDealerSpawnDefinition
     public bool Enabled;
     public string PedModel;
     /// <summary>
-    /// Kept next to PedModel; the shown code does not set either one from the other.
+    /// Kept next to PedModel; neither one is set from the other.
     /// </summary>
     public int PedModelHash;
     public Vector3 Position;
